@@ -25,7 +25,7 @@ namespace MobileTones
         /// Filter pairs are separated by "|". The first entry lists the media extensions, and the
         /// second allows any file.
         /// </summary>
-        public string fileFilter = "*.acc;*.adts;*.mp3;*.m4a;*.wav;*.wma;*.ogg;*.flac;*.3g2;*.3gp;*.3gp2;*.3gpp;*.asf;*.avi;*.m4v;*.mp4;*.mov;*.wmv;*.webm|*.acc;*.adts;*.mp3;*.m4a;*.wav;*.wma;*.ogg;*.flac;*.3g2;*.3gp;*.3gp2;*.3gpp;*.asf;*.avi;*.m4v;*.mp4;*.mov;*.wmv;*.webm|(*.*)|*.*";
+        public string fileFilter = "*.aac;*.adts;*.mp3;*.m4a;*.wav;*.wma;*.ogg;*.flac;*.3g2;*.3gp;*.3gp2;*.3gpp;*.asf;*.avi;*.m4v;*.mp4;*.mov;*.wmv;*.webm|*.aac;*.adts;*.mp3;*.m4a;*.wav;*.wma;*.ogg;*.flac;*.3g2;*.3gp;*.3gp2;*.3gpp;*.asf;*.avi;*.m4v;*.mp4;*.mov;*.wmv;*.webm|(*.*)|*.*";
         public string inputFile;
         public string outputFile;
         /// <summary>
