@@ -158,16 +158,21 @@ namespace MobileTones
             if (this.activeStream != null)
                 this.activeStream.Dispose();
             this.activeStream = null;
+            float[] waveform = null;
             try
             {
                 this.activeStream = new AudioFileReader(path);
+                waveform = this.ReadWaveform();
             }
             catch (Exception)
             {
                 // A file that can't be played leaves no stream: the panel shows the error.
+                if (this.activeStream != null)
+                    this.activeStream.Dispose();
+                this.activeStream = null;
             }
             this.SampleStage.Source = this.activeStream;
-            this.WaveformData = this.ReadWaveform();
+            this.WaveformData = waveform;
             this.ChannelLength = (this.activeStream == null) ? 0 : this.activeStream.TotalTime.TotalSeconds;
             this.ChannelPosition = 0;
             this.SelectionBegin = TimeSpan.Zero;
@@ -187,7 +192,6 @@ namespace MobileTones
 
         private float[] ReadWaveform()
         {
-            if (this.activeStream == null) return null;
             // Each point is the peak of an equal share of the whole file.
             float[] peaks = new float[waveformPoints];
             long samples = this.activeStream.Length / 4;
