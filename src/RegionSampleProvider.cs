@@ -60,13 +60,13 @@ namespace MobileTones
                 long frame = this.Source.Position / this.Source.WaveFormat.BlockAlign;
                 int wanted = buffer.Length - total;
                 // A read never passes RegionEnd, so the loop turns exactly at that sample.
-                if (looping && (frame < end))
+                if ((looping == true) && (frame < end))
                     wanted = (int)Math.Min(wanted, (end - frame) * channels);
                 int read = this.Source.Read(buffer.Slice(total, wanted));
-                if (looping)
+                if (looping == true)
                     this.Fade(buffer.Slice(total, read), frame, begin, end, channels);
                 total += read;
-                if (looping && (frame < end) && (frame + read / channels >= end))
+                if ((looping == true) && (frame < end) && (frame + read / channels >= end))
                 {
                     this.Source.Position = begin * this.Source.WaveFormat.BlockAlign;
                     continue;
