@@ -129,11 +129,6 @@ namespace MobileTones
             set { this.SampleStage.fadeOutSeconds = value; }
         }
 
-        public bool IsPlaying
-        {
-            get { return this.bPlaying; }
-        }
-
         public bool CanPlay
         {
             get { return (this.activeStream != null) && (this.bPlaying == false); }
