@@ -210,7 +210,7 @@ namespace MobileTones
                 FileInfo infile = new FileInfo(filename);
                 // The extension text is removed wherever it occurs in the name. For example,
                 // "song.mp3" shows as "song".
-                this.txtFileName.Text = infile.Name.Replace(infile.Extension, "");
+                this.txtFileName.Text = infile.Extension == "" ? infile.Name : infile.Name.Replace(infile.Extension, "");
             }
             catch(Exception)
             {
@@ -534,7 +534,7 @@ namespace MobileTones
 
             FileInfo fi = new FileInfo(this.inputFile);
             // The input file name without its extension becomes the suggested output name.
-            string fileNameBase = fi.Name.Replace(fi.Extension, "");
+            string fileNameBase = fi.Extension == "" ? fi.Name : fi.Name.Replace(fi.Extension, "");
 
             SaveFileDialog sfd = new SaveFileDialog();
             sfd.FileName = fileNameBase;
