@@ -614,8 +614,8 @@ namespace MobileTones
             // TimeSpan-style ticks are 100 ns each, so seconds are multiplied by 10,000,000. For
             // example, a selection start of 12.5 s is sent as 125,000,000. Convert.ToUInt64 rounds
             // to the nearest tick, and it throws if the value is negative.
-            encodeDetails.Add("StartTime", Convert.ToUInt64(NAudioEngine.Instance.SelectionBegin.TotalSeconds * 10000000));
-            encodeDetails.Add("EndTime", Convert.ToUInt64(NAudioEngine.Instance.SelectionEnd.TotalSeconds * 10000000));
+            encodeDetails.Add("StartTime", Convert.ToUInt64(NAudioEngine.Instance.SelectionBegin.TotalSeconds * TimeSpan.TicksPerSecond));
+            encodeDetails.Add("EndTime", Convert.ToUInt64(NAudioEngine.Instance.SelectionEnd.TotalSeconds * TimeSpan.TicksPerSecond));
             double fadeIn = 0;
             double fadeOut = 0;
             if (this.checkFadeIn.IsChecked == true)
